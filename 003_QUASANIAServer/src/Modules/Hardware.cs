@@ -1,0 +1,34 @@
+using System;
+using System.Management;
+using Nancy;
+using NLog;
+
+namespace QUASANIA.Server.Modules
+{
+    public class Hardware : NancyModule
+    {
+        public static Logger Log = LogManager.GetCurrentClassLogger();
+
+        public Hardware()
+        {
+            Get["/system/"] = p =>
+            {
+                var device = new Models.Hardware.Device();
+                try
+                {
+                    var searcher = new ManagementClass("Win32_Bios");
+                    foreach (ManagementObject mo in searcher.GetInstances())
+                    {
+                        device.Serial = mo.Properties["Serialnumber"].Value.ToString().Trim();
+                    }
+                }
+                catch (Exception c)
+                {
+                    Log.Error(c, "Error getting Dell Service Tag");
+                }
+
+                return Response.AsJson(device);
+            };
+        }
+    }
+}
