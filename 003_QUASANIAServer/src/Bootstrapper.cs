@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Nancy;
 using Nancy.Bootstrapper;
-using Nancy.Conventions;
 
 namespace QUASANIA.Server
 {

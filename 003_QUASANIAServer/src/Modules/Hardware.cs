@@ -11,7 +11,7 @@ namespace QUASANIA.Server.Modules
 
         public Hardware()
         {
-            Get["/system/"] = p =>
+            Get["/hardware/"] = p =>
             {
                 var device = new Models.Hardware.Device();
                 try

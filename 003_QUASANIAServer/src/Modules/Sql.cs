@@ -13,7 +13,7 @@ using NLog;
 using System.Security.AccessControl;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
-using QUASANIA.Server.Models.Sql;
+using static QUASANIA.Server.Models.Sql;
 
 namespace QUASANIA.Server.Modules
 {

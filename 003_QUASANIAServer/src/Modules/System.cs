@@ -3,11 +3,11 @@ using Nancy;
 
 namespace QUASANIA.Server.Modules
 {
-    public class System : NancyModule
+    public class SystemModule : NancyModule
     {
         public static Logger Log = LogManager.GetCurrentClassLogger();
 
-        public System()
+        public SystemModule()
         {
             Get["/system/"] = p => Response.AsJson("OK");
         }
