@@ -21,7 +21,7 @@ namespace QUASANIA.Governor
         public const string ServiceName = "Tornado Windows Manager";
 
         private const int CheckProcess = 10;
-        private const string Updates = "https://updates.example/quasania.zip";
+        private static readonly string Updates = ConfigurationManager.AppSettings["Updates"];
         private const string AppName = "QUASANIA.Runner";
         private const string Appupdate = "APPUPDATE";
         private static readonly NLog.Logger Log = LogManager.GetCurrentClassLogger();
