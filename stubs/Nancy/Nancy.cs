@@ -43,7 +43,6 @@ namespace Nancy
 
     public class HttpFile
     {
-        public string Name { get; set; }
         public Stream Value { get; set; }
     }
 
@@ -76,13 +75,8 @@ namespace Nancy
                 foreach (var part in parts)
                 {
                     int headEnd = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
-                    var fileName = Regex.Match(headEnd < 0 ? "" : part.Substring(0, headEnd), "filename=\"([^\"]*)\"");
-                    if (fileName.Success)
-                        yield return new HttpFile
-                        {
-                            Name = fileName.Groups[1].Value,
-                            Value = new MemoryStream(latin1.GetBytes(part.Substring(headEnd + 4, part.Length - headEnd - 6)))
-                        };
+                    if (headEnd >= 0 && part.Substring(0, headEnd).Contains("filename="))
+                        yield return new HttpFile { Value = new MemoryStream(latin1.GetBytes(part.Substring(headEnd + 4, part.Length - headEnd - 6))) };
                 }
             }
         }
