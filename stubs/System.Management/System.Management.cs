@@ -31,7 +31,7 @@ namespace System.Management
         public PropertyData this[string propertyName] => new PropertyData(_values[propertyName]);
     }
 
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
         internal ManagementBaseObject(IDictionary<string, object> values)
         {
@@ -41,6 +41,9 @@ namespace System.Management
         public PropertyDataCollection Properties { get; }
 
         public object this[string propertyName] => Properties[propertyName].Value;
+
+        // Nothing native is held here: the instances are plain dictionaries.
+        public void Dispose() { }
     }
 
     public class ManagementObject : ManagementBaseObject
@@ -48,8 +51,10 @@ namespace System.Management
         internal ManagementObject(IDictionary<string, object> values) : base(values) { }
     }
 
-    public class ManagementObjectCollection : List<ManagementObject>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
     {
+        public void Dispose() { }
+
         internal static ManagementObjectCollection Of(string className)
         {
             var instances = new ManagementObjectCollection();
@@ -82,7 +87,7 @@ namespace System.Management
         public ManagementObjectCollection GetInstances() => ManagementObjectCollection.Of(_path);
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string _query;
 
@@ -94,5 +99,7 @@ namespace System.Management
         // The class named after FROM in a WQL query such as "SELECT * FROM Win32_QuickFixEngineering".
         public ManagementObjectCollection Get() =>
             ManagementObjectCollection.Of(Regex.Match(_query, @"\bFROM\s+(\w+)", RegexOptions.IgnoreCase).Groups[1].Value);
+
+        public void Dispose() { }
     }
 }

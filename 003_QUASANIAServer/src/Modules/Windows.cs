@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Management;
 using Nancy;
@@ -24,18 +25,23 @@ namespace QUASANIA.Server.Modules
 
             Get["/windows/update"] = p =>
             {
-                var searcher = new ManagementObjectSearcher("SELECT * FROM win32_quickfixengineering");
-                var mbos = searcher.Get();
                 List<Update> updates = new List<Update>();
-                foreach (ManagementBaseObject mbo in mbos)
+                using (var searcher = new ManagementObjectSearcher("SELECT * FROM win32_quickfixengineering"))
+                using (var mbos = searcher.Get())
                 {
-                    Log.Debug($"Found update {mbo["HotFixId"]} installed {mbo["InstalledOn"]}");
-                    updates.Add(new Update
+                    foreach (ManagementBaseObject mbo in mbos)
                     {
-                        Description = mbo["Description"].ToString(),
-                        HotFixId = mbo["HotFixId"].ToString(),
-                        InstalledOn = DateTime.ParseExact(mbo["InstalledOn"].ToString(), "M/d/yyyy", null)
-                    });
+                        Log.Debug($"Found update {mbo["HotFixId"]} installed {mbo["InstalledOn"]}");
+                        // An empty or unreadable install date stays DateTime.MinValue.
+                        DateTime.TryParseExact(mbo["InstalledOn"]?.ToString(), "M/d/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime installedOn);
+                        updates.Add(new Update
+                        {
+                            Description = mbo["Description"].ToString(),
+                            HotFixId = mbo["HotFixId"].ToString(),
+                            InstalledOn = installedOn
+                        });
+                        mbo.Dispose();
+                    }
                 }
                 return Response.AsJson(updates);
             };
@@ -46,7 +52,7 @@ namespace QUASANIA.Server.Modules
 
                 Log.Info($"Windows update requested with reboot scheduled at {model.Reboot.ToString()}");
                 string[] command;
-                if (Environment.Version.Major >= 10)
+                if (Environment.OSVersion.Version.Major >= 10)
                 {
                     command = new string[2] {Path.Combine(GetSystem32DirectoryPath(), "UsoClient.exe"), "/StartInstall"};
                 }
@@ -56,23 +62,31 @@ namespace QUASANIA.Server.Modules
                 }
 
                 Log.Debug($"Run command {command[0]} {command[1]}");
-                var updateProc = new Process {StartInfo = new ProcessStartInfo(command[0], command[1])};
-                updateProc.Start();
+                using (var updateProc = new Process {StartInfo = new ProcessStartInfo(command[0], command[1])})
+                {
+                    updateProc.Start();
+                }
 
-                var cancelShutdown = new Process
-                    {StartInfo = new ProcessStartInfo("shutdown", "/a")};
-                cancelShutdown.Start();
+                // The abort ends before the new reboot is scheduled, so it cannot cancel that one.
+                using (var cancelShutdown = new Process
+                    {StartInfo = new ProcessStartInfo("shutdown", "/a")})
+                {
+                    cancelShutdown.Start();
+                    cancelShutdown.WaitForExit();
+                }
 
                 var delay = model.Reboot - DateTime.Now;
-                var shutdown = new Process
+                using (var shutdown = new Process
                 {
                     StartInfo = new ProcessStartInfo()
                     {
                         FileName = "shutdown",
                         Arguments = $"/r /t {(long) delay.TotalSeconds}"
                     }
-                };
-                shutdown.Start();
+                })
+                {
+                    shutdown.Start();
+                }
 
                 return Response.AsJson("OK");
             };
