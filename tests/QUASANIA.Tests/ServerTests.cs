@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using NLog;
 using NLog.Config;
@@ -66,7 +67,7 @@ namespace QUASANIA.Tests
         public void DisksListThisMachinesDrives()
         {
             var disks = JArray.Parse(Helpers.Call(HttpMethod.Get, "/nagios/disks").Body);
-            Assert.Equal(DriveInfo.GetDrives().Select(drive => drive.Name), disks.Select(disk => (string)disk["Name"]));
+            Assert.Equal(DriveInfo.GetDrives().Where(drive => drive.IsReady).Select(drive => drive.Name), disks.Select(disk => (string)disk["Name"]));
             Assert.Contains(disks, disk => (long)disk["Free"] > 0);
         }
 
@@ -80,6 +81,19 @@ namespace QUASANIA.Tests
             Assert.Equal(HttpStatusCode.BadRequest, Helpers.Call(HttpMethod.Post, "/sql/restore/db-1", content: upload).Status);
             Assert.Equal(HttpStatusCode.BadRequest,
                 Helpers.Call(HttpMethod.Put, "/sql/db", content: new StringContent("{\"Name\":\"db; DROP DATABASE master\"}")).Status);
+        }
+
+        [Fact]
+        public void FailedRestoreRemovesItsTempFile()
+        {
+            var log = new MemoryTarget { Layout = "${message}" };
+            SimpleConfigurator.ConfigureForTargetLogging(log, LogLevel.Debug);
+
+            var upload = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 1, 2, 3 }), "file", "db.bak" } };
+            // No SQL Server (nor, under Mono, file ACLs) here: the restore fails after the upload is stored.
+            Assert.Equal(HttpStatusCode.InternalServerError, Helpers.Call(HttpMethod.Post, "/sql/restore/db", content: upload).Status);
+            var temp = log.Logs.Select(line => Regex.Match(line, "via temp file '(.+)'")).Single(match => match.Success).Groups[1].Value;
+            Assert.False(File.Exists(temp));
         }
     }
 }

@@ -27,7 +27,7 @@ namespace QUASANIA.Server.Modules
 
             Get["/nagios/disks"] = _ =>
             {
-                var partitions = DriveInfo.GetDrives().Select(d => new Partition{Name = d.Name, Free = d.AvailableFreeSpace});
+                var partitions = DriveInfo.GetDrives().Where(d => d.IsReady).Select(d => new Partition{Name = d.Name, Free = d.AvailableFreeSpace});
                 Log.Debug(JsonConvert.SerializeObject(partitions));
                 return Response.AsJson(partitions);
             };

@@ -90,21 +90,28 @@ namespace QUASANIA.Server.Modules
 
 				Log.Info("Restore database '" + database + "' via temp file '" + filename + "'");
 
-				using (var fs = System.IO.File.Create(filename))
+				try
 				{
-					await Request.Files.Single().Value.CopyToAsync(fs);
+					using (var fs = System.IO.File.Create(filename))
+					{
+						await Request.Files.Single().Value.CopyToAsync(fs);
+					}
+
+					// update access rule to enable access to that file
+					FileSecurity fsecurity = System.IO.File.GetAccessControl(filename);
+					fsecurity.AddAccessRule(new FileSystemAccessRule(@"NT SERVICE\MSSQLSERVER", FileSystemRights.Read, AccessControlType.Allow));
+					System.IO.File.SetAccessControl(filename, fsecurity);
+
+					Log.Debug("Upload stored to temp file. Proceeding to import data.");
+					using (IDbConnection db = new SqlConnection(ConnectionString))
+					{
+						await db.ExecuteAsync("RESTORE DATABASE [" + database + "] FROM DISK = N'" + filename + "' WITH FILE = 1, REPLACE, STATS = 10;");
+						await db.ExecuteAsync("USE " + database + "; EXEC dbo.sp_changedbowner @loginame = N'" + database + "', @map = false;");
+					}
 				}
-
-				// update access rule to enable access to that file
-				FileSecurity fsecurity = System.IO.File.GetAccessControl(filename);
-				fsecurity.AddAccessRule(new FileSystemAccessRule(@"NT SERVICE\MSSQLSERVER", FileSystemRights.Read, AccessControlType.Allow));
-				System.IO.File.SetAccessControl(filename, fsecurity);
-
-				Log.Debug("Upload stored to temp file. Proceeding to import data.");
-				using (IDbConnection db = new SqlConnection(ConnectionString))
+				finally
 				{
-					await db.ExecuteAsync("RESTORE DATABASE [" + database + "] FROM DISK = N'" + filename + "' WITH FILE = 1, REPLACE, STATS = 10;");
-					await db.ExecuteAsync("USE " + database + "; EXEC dbo.sp_changedbowner @loginame = N'" + database + "', @map = false;");
+					System.IO.File.Delete(filename);
 				}
 				Log.Info("Database '" + database + "' restored!");
 				return this.Negotiate.WithStatusCode(HttpStatusCode.OK);
