@@ -80,7 +80,8 @@ namespace QUASANIA.Governor
             _updatesWatcher.DoWork += UpdatesWatcher;
             _updatesWatcher.RunWorkerAsync();
 
-            Console.ReadKey();
+            // Waits until Stop aborts it; a service has no console to read a key from.
+            Thread.Sleep(Timeout.Infinite);
 
         }
 
@@ -209,8 +210,9 @@ namespace QUASANIA.Governor
                                         Log.Debug("Updating file " + dest + "...");
                                         Directory.CreateDirectory(Path.GetDirectoryName(dest));
                                         using (var outs = File.Create(dest))
+                                        using (var ins = entry.Open())
                                         {
-                                            entry.Open().CopyTo(outs);
+                                            ins.CopyTo(outs);
                                         }
                                     }
                                     catch (Exception ex)
@@ -235,6 +237,8 @@ namespace QUASANIA.Governor
                 catch(Exception ex)
                 {
                     Log.Error(ex, "Error during update process");
+                    // A failed update must not hold the process watcher back for good.
+                    File.Delete(Appupdate);
                 }
                 finally
                 {

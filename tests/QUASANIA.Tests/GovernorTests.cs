@@ -38,22 +38,67 @@ namespace QUASANIA.Tests
             return stopped;
         }
 
+        // An update address on this machine whose zip is newer than any Runner: a GET gets the zip, or 404 without one.
+        private static HttpListener ServeUpdates(MemoryStream zip, out string updates, ManualResetEventSlim downloaded = null)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var prefix = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+            probe.Stop();
+            updates = prefix + "quasania.zip";
+            var server = new HttpListener { Prefixes = { prefix } };
+            server.Start();
+            var lastModified = DateTime.UtcNow.ToString("R");
+            Task.Run(() =>
+            {
+                while (server.IsListening)
+                {
+                    var context = server.GetContext();
+                    var get = context.Request.HttpMethod == "GET";
+                    context.Response.AddHeader("Last-Modified", lastModified);
+                    context.Response.StatusCode = zip == null && get ? 404 : 200;
+                    context.Response.ContentLength64 = zip?.Length ?? 0;
+                    if (zip != null && get)
+                    {
+                        context.Response.OutputStream.Write(zip.ToArray(), 0, (int)zip.Length);
+                    }
+                    context.Response.Close();
+                    if (get)
+                    {
+                        downloaded?.Set();
+                    }
+                }
+            });
+            return server;
+        }
+
         [Fact]
-        public void ProcessWatcherStartsTheRunner()
+        public void ProcessWatcherStartsTheRunnerAfterAFailedUpdate()
         {
             var dir = Helpers.CopyBin();
-            var terminal = StartGovernor(dir, "http://127.0.0.1:9/quasania.zip"); // no update server answers there
+            File.SetLastWriteTimeUtc(Path.Combine(dir, "QUASANIA.Runner.exe"), DateTime.UtcNow.AddHours(-1));
+            var downloaded = new ManualResetEventSlim();
+            var server = ServeUpdates(null, out var updates, downloaded); // the download fails
+            var terminal = StartGovernor(dir, updates);
             string answer;
             bool stopped;
             try
             {
                 answer = Helpers.WaitForServer();
+                downloaded.Wait(30000);
+                for (int tries = 0; tries < 10 && File.Exists(Path.Combine(dir, "APPUPDATE")); tries++)
+                {
+                    Thread.Sleep(500);
+                }
             }
             finally
             {
                 stopped = StopGovernor(dir, terminal);
+                server.Close();
             }
             Assert.Equal("\"OK\"", answer);
+            Assert.True(downloaded.IsSet);
+            Assert.False(File.Exists(Path.Combine(dir, "APPUPDATE")));
             Assert.True(stopped);
         }
 
@@ -73,29 +118,7 @@ namespace QUASANIA.Tests
                 }
             }
 
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var prefix = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
-            var updates = prefix + "quasania.zip";
-            var server = new HttpListener { Prefixes = { prefix } };
-            server.Start();
-            var lastModified = DateTime.UtcNow.ToString("R");
-            Task.Run(() =>
-            {
-                while (server.IsListening)
-                {
-                    var context = server.GetContext();
-                    context.Response.AddHeader("Last-Modified", lastModified);
-                    context.Response.ContentLength64 = zip.Length;
-                    if (context.Request.HttpMethod == "GET")
-                    {
-                        context.Response.OutputStream.Write(zip.ToArray(), 0, (int)zip.Length);
-                    }
-                    context.Response.Close();
-                }
-            });
-
+            var server = ServeUpdates(zip, out var updates);
             var terminal = StartGovernor(dir, updates);
             bool stopped;
             try
