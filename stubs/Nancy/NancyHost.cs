@@ -64,9 +64,14 @@ namespace Nancy.Hosting.Self
                         var context = _listener.GetContext();
                         Task.Run(() => Handle(context));
                     }
+                    catch (ObjectDisposedException)
+                    {
+                        // the listener was closed: Mono's IsListening stays true after Close
+                        return;
+                    }
                     catch (Exception)
                     {
-                        // the listener was closed, or one connection failed
+                        // one connection failed, or the listener is closing
                     }
                 }
             }) { IsBackground = true }.Start();
