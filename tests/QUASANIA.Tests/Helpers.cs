@@ -84,8 +84,22 @@ namespace QUASANIA.Tests
             return process;
         }
 
-        // Ends each process whose command line names the file: a Runner by its exe.
-        public static void EndProcesses(string file) => Process.Start("pkill", "-f " + file).WaitForExit();
+        // Ends each process whose command line names the file (a Runner by its exe), and waits until they
+        // are gone, so that the next server finds its port free.
+        public static void EndProcesses(string file)
+        {
+            Process.Start("pkill", "-f " + file).WaitForExit();
+            for (int tries = 0; tries < 50; tries++)
+            {
+                var pgrep = Process.Start(new ProcessStartInfo("pgrep", "-f " + file) { UseShellExecute = false, RedirectStandardOutput = true });
+                pgrep.WaitForExit();
+                if (pgrep.ExitCode != 0)
+                {
+                    break;
+                }
+                Thread.Sleep(100);
+            }
+        }
     }
 
     // The server as the Runner starts it, in this process.

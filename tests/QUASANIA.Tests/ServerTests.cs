@@ -28,7 +28,7 @@ namespace QUASANIA.Tests
             Assert.NotEqual(0, refused.ExitCode);
 
             Helpers.WriteServerConfig(dir);
-            var terminal = Helpers.StartInTerminal("mono QUASANIA.Runner.exe", dir);
+            var terminal = Helpers.StartInTerminal($"mono {dir}/QUASANIA.Runner.exe", dir);
             try
             {
                 Assert.Equal("\"OK\"", Helpers.WaitForServer());
@@ -36,7 +36,7 @@ namespace QUASANIA.Tests
             finally
             {
                 Helpers.EndProcesses(Path.Combine(dir, "QUASANIA.Runner.exe"));
-                terminal.Kill();
+                terminal.WaitForExit(10000); // its Runner ended, the terminal ends too
             }
         }
     }
