@@ -127,7 +127,7 @@ namespace QUASANIA.Governor
         private static void UpdatesWatcher(object sender, DoWorkEventArgs e)
         {
 
-            // disabele caching
+            // disable caching
             HttpWebRequest.DefaultCachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
 
             while (true)
@@ -172,7 +172,7 @@ namespace QUASANIA.Governor
                                 client.DownloadFile(Updates,"quasania.zip");
                             }
 
-                            // exlude files
+                            // exclude files
                             var excludes = new[]
                             {
                                 "QUASANIA.Governor.exe", "QUASANIA.Governor.exe.config", "QUASANIA.Governor.pdb", "NLog.dll"
@@ -253,7 +253,7 @@ namespace QUASANIA.Governor
         {
             public Service()
             {
-                ServiceName = global::QUASANIA.Governor.Program.ServiceName;
+                ServiceName = Program.ServiceName;
             }
 
             protected override void OnStart(string[] args)

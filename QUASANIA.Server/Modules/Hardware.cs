@@ -22,9 +22,9 @@ namespace QUASANIA.Server.Modules
                         device.Serial = mo.Properties["Serialnumber"].Value.ToString().Trim();
                     }
                 }
-                catch (Exception c)
+                catch (Exception ex)
                 {
-                    Log.Error(c, "Error getting Dell Service Tag");
+                    Log.Error(ex, "Error getting Dell Service Tag");
                 }
 
                 return Response.AsJson(device);
